@@ -110,7 +110,7 @@ public sealed class BountyHuntercontractPlugin : BaseUnityPlugin
         BountyDiscordWebhook.Shutdown();
         BountyServer.Shutdown();
         // Unpatching comes last, after the webhook and server state have been stopped.
-        _harmony?.UnpatchSelf();
+        _harmony?.UnpatchAll(ModGUID);
     }
 
     private void BindConfiguration()
