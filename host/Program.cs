@@ -22,6 +22,8 @@ internal static class Program
     private static readonly RecordingWriter Output = new RecordingWriter(System.Console.Out);
     private static Func<bool> _waiting;
     private static bool _quit;
+    // Where the last command finished: waitfor also sees what arrived between then and its own start.
+    private static int _finished;
 
     private static int Main(string[] args)
     {
@@ -65,8 +67,13 @@ internal static class Program
             last = now;
             if (_waiting == null || _waiting())
             {
+                if (_waiting != null) _finished = Output.Length;
                 _waiting = null;
-                if (Lines.TryDequeue(out string line)) Run(line.Trim());
+                if (Lines.TryDequeue(out string line))
+                {
+                    Run(line.Trim());
+                    if (_waiting == null) _finished = Output.Length;
+                }
             }
             int sleep = (int)((last + FrameSeconds - clock.Elapsed.TotalSeconds) * 1000);
             if (sleep > 0) Thread.Sleep(sleep);
@@ -186,7 +193,7 @@ internal static class Program
             seconds = given;
             text = rest.Substring(0, cut);
         }
-        int start = Output.Length;
+        int start = _finished;
         double deadline = Time.unscaledTime + seconds;
         _waiting = () =>
         {

@@ -549,8 +549,9 @@ internal static class BountyClient
     internal static void ReassertForcedPvp(string source)
     {
         Player player = Player.m_localPlayer;
-        // Outside contract combat this only unlocks the toggle and never writes the PvP state.
-        if (player == null || !IsLocalParticipantInActiveCombat()) { ReleaseForcedPvpUi(); return; }
+        // Outside contract combat, or before UpdateForcedPvp has captured the player's own setting,
+        // this only unlocks the toggle and never writes the PvP state.
+        if (player == null || !_wasForcedPvp || !IsLocalParticipantInActiveCombat()) { ReleaseForcedPvpUi(); return; }
         // PvP is written only when it is currently off, which avoids a redundant SetPVP every
         // frame.
         bool changedUnderlyingState = !ReadPvp(player);

@@ -231,9 +231,12 @@ public partial class Player : Humanoid
                 transform.position = m_moveTarget.Value;
                 System.Console.WriteLine(GetPlayerName() + " walked to (" + transform.position.x + ", " + transform.position.z + ")");
             }
-            m_moveTarget = null;
             PlayerAttackInput(Time.deltaTime);
         }
+        // Input the player did not take this frame is lost, as a key press would be.
+        m_moveTarget = null;
+        m_queuedAttacks.Clear();
+        m_queuedTargets.Clear();
         zdo.SetPosition(transform.position);
     }
 

@@ -199,6 +199,7 @@ public partial class ZNet : MonoBehaviour
         ZDOMan.instance.AddRemoteZDO(id).Set("playerID", peer.m_playerID);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Disconnect(ZNetPeer peer)
     {
         if (!m_peers.Remove(peer)) return;
