@@ -17,10 +17,10 @@ namespace BountyHuntercontract.Tests
     /// <summary>Loading, settings, admin commands, webhook and diagnostics, each run through host/.</summary>
     public class AdminJobTests
     {
-        private const string Cfg = "BepInEx/config/Norvalio.BountyHunterContract.cfg";
+        private const string Cfg = HostRun.ConfigFile;
         private const string Admin = "adminlist.txt";
         // The admin places a board (only an admin may) and opens it once Bob shows among the targets.
-        private const string OpenBoard = "waitfor Connected 40\ngive FineWood 10\ngive Bronze 2\nbuild BH_BOARDBOUNTY\ngive DragonEgg 1\ngive Wood 10\ngive Coins 400\nuse\nwaitfor Bob 40\n";
+        private const string OpenBoard = "waitfor Connected 40\n" + HostRun.BuildBoard + "give DragonEgg 1\ngive Wood 10\ngive Coins 400\nuse\nwaitfor Bob 40\n";
 
         private static string Publish(string item, int amount = 1) =>
             "click Bob\nclick " + item + "\ntype \"Amount to deposit\" " + amount + "\nclick Deposit reward\nwaitfor Contract published 20\n";

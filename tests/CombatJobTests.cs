@@ -8,7 +8,6 @@ namespace BountyHuntercontract.Tests
     public class CombatJobTests
     {
         private const string Config = "[2 - Contracts]\nTracking Interval Seconds = 1\n[4 - Diagnostics]\nDetailed Logs = On\n";
-        private const string BuildBoard = "give FineWood 10\ngive Bronze 2\nbuild BH_BOARDBOUNTY\n";
         private const string Accept = "use\nwait 1\nclick Contracts and claims\nwait 1\nclick Accept\n";
 
         /// <summary>The creator's publish through the window; with three others online, control 29 is the "2 hunters" toggle.</summary>
@@ -18,7 +17,7 @@ namespace BountyHuntercontract.Tests
 
         private static Dictionary<string, string> Files(string admins = null)
         {
-            Dictionary<string, string> files = new Dictionary<string, string> { ["BepInEx/config/Norvalio.BountyHunterContract.cfg"] = Config };
+            Dictionary<string, string> files = new Dictionary<string, string> { [HostRun.ConfigFile] = Config };
             if (admins != null) files["adminlist.txt"] = admins;
             return files;
         }
@@ -38,9 +37,9 @@ namespace BountyHuntercontract.Tests
         public void PvpIsForcedAndTrackedWhileHuntedAndRestoredAfter()
         {
             string[] outputs = Run(HostRun.FreePort(), "waitfor Player Bob left 90\nquit",
-                ("Alice", 1001, "waitfor Carol#1003 40\n" + BuildBoard + Publish(false) + "waitfor hunters=1/1 40\nwait 6\nquit"),
+                ("Alice", 1001, "waitfor Carol#1003 40\n" + HostRun.BuildBoard + Publish(false) + "waitfor hunters=1/1 40\nwait 6\nquit"),
                 ("Bob", 1002, "waitfor hunters=1/1 40\nwait 3\ninv\npvp off\nmap\nwaitfor Contract combat ended 30\ninv\nmap\nquit"),
-                ("Carol", 1003, "waitfor Alice#1001 40\npvp on\n" + BuildBoard + "waitfor hunters=0/1 40\n" + Accept +
+                ("Carol", 1003, "waitfor Alice#1001 40\npvp on\n" + HostRun.BuildBoard + "waitfor hunters=0/1 40\n" + Accept +
                     "waitfor hunters=1/1 10\nkey Escape\nwait 4\nmap\nhit Bob 200\nwaitfor Contract combat ended 30\ninv\nmap\nquit"));
             string bob = outputs[1], carol = outputs[2];
 
@@ -61,14 +60,14 @@ namespace BountyHuntercontract.Tests
         public void CombatBlocksOthersEliminatesHuntersAndDecidesTheContract()
         {
             string[] outputs = Run(HostRun.FreePort(), "waitfor outcome=TargetVictory 110\nwait 1\nquit",
-                ("Alice", 1001, "waitfor Dave#1004 40\n" + BuildBoard + Publish(false) +
+                ("Alice", 1001, "waitfor Dave#1004 40\n" + HostRun.BuildBoard + Publish(false) +
                     "waitfor Personal announcement queued player=1001 60\nkey Escape\nwait 1\n" + Publish(true) + "waitfor hunters=2/2 40\nwait 8\nquit"),
                 ("Bob", 1002, "waitfor hunters=1/1 60\nwaitfor Reporting bounty participant death 30\nrespawn\n" +
                     "waitfor hunters=2/2 60\nwait 4\nhit Carol 200\nwait 2\nhit Dave 200\nwaitfor outcome=TargetVictory 30\nquit"),
-                ("Carol", 1003, "waitfor Alice#1001 40\n" + BuildBoard + "waitfor hunters=0/1 60\n" + Accept + "waitfor hunters=1/1 30\nkey Escape\nwait 2\nhit Bob 200\n" +
+                ("Carol", 1003, "waitfor Alice#1001 40\n" + HostRun.BuildBoard + "waitfor hunters=0/1 60\n" + Accept + "waitfor hunters=1/1 30\nkey Escape\nwait 2\nhit Bob 200\n" +
                     "waitfor outcome=HunterVictory 30\nwaitfor hunters=0/2 60\n" + Accept + "waitfor hunters=2/2 30\nkey Escape\nwait 1\nhit Dave 10\n" +
                     "waitfor You died 30\nwait 2\nquit"),
-                ("Dave", 1004, "waitfor Alice#1001 40\n" + BuildBoard + "waitfor hunters=1/2 90\n" + Accept + "waitfor hunters=2/2 30\nkey Escape\nwaitfor You died 40\nwait 2\nquit"));
+                ("Dave", 1004, "waitfor Alice#1001 40\n" + HostRun.BuildBoard + "waitfor hunters=1/2 90\n" + Accept + "waitfor hunters=2/2 30\nkey Escape\nwaitfor You died 40\nwait 2\nquit"));
             string bob = outputs[1], carol = outputs[2], dave = outputs[3], server = outputs[4];
 
             Assert.Contains("outcome=HunterVictory winner=Carol#1003", server);
@@ -93,7 +92,7 @@ namespace BountyHuntercontract.Tests
             int port = HostRun.FreePort();
             HostRun server = HostRun.Server(port, "waitfor Player Bob left 60\nquit", files: Files("1001"));
             HostRun bob = HostRun.Client(port, "Bob", 1002, "waitfor the hit from Alice 40\nwait 1\nquit", files: Files());
-            HostRun alice = HostRun.Client(port, "Alice", 1001, "waitfor Bob#1002 40\n" + BuildBoard +
+            HostRun alice = HostRun.Client(port, "Alice", 1001, "waitfor Bob#1002 40\n" + HostRun.BuildBoard +
                 "use\nwait 1\nmove 5 5\nhit Bob 10\nwait 1\nkey Escape\nwait 1\nmove 6 6\nuse\nwait 1\nhit Bob 10\nclick Close\nwait 1\nhit Bob 10\nwait 1\nquit", files: files);
             var results = HostRun.FinishAll(60, alice, bob, server);
             Assert.All(results, result => Assert.True(result.ExitCode == 0, result.Output));

@@ -9,7 +9,7 @@ namespace BountyHuntercontract.Tests
     /// <summary>Contract jobs through host/: Alice creates, Bob is the target, Carol hunts; all admins, to place their own boards.</summary>
     public class ContractJobTests
     {
-        private const string Board = "waitfor Connected to server 40\ngive FineWood 10\ngive Bronze 2\nbuild BH_BOARDBOUNTY\n";
+        private const string Board = "waitfor Connected to server 40\n" + HostRun.BuildBoard;
         private const string Cancel = "click Contracts and claims\nwait 0.3\nclick Cancel\nwait 0.3\nclick CONFIRM CANCELLATION\nwaitfor Contract cancelled 40\n";
         private const string TestMode = "[4 - Diagnostics]\nEnable 5 Second Test Contracts = On\nDetailed Logs = On\n";
 
@@ -20,7 +20,7 @@ namespace BountyHuntercontract.Tests
             HostRun.Server(port, script, root, new Dictionary<string, string>
             {
                 ["adminlist.txt"] = "1001\n1002\n1003",
-                ["BepInEx/config/Norvalio.BountyHunterContract.cfg"] = cfg
+                [HostRun.ConfigFile] = cfg
             });
 
         private static HostRun Client(int port, string name, string script, string language = "English") =>

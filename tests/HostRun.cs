@@ -49,6 +49,11 @@ namespace BountyHuntercontract.Tests
             }
         }
 
+        /// <summary>The plug-in's settings file inside a host's root.</summary>
+        public const string ConfigFile = "BepInEx/config/Norvalio.BountyHunterContract.cfg";
+        /// <summary>Pays for and places the Bounty Board (the player must be an admin).</summary>
+        public const string BuildBoard = "give FineWood 10\ngive Bronze 2\nbuild BH_BOARDBOUNTY\n";
+
         public static int FreePort()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);

@@ -8,7 +8,7 @@ namespace BountyHuntercontract.Tests
     {
         private static readonly Dictionary<string, string> DetailedLogs = new Dictionary<string, string>
         {
-            ["BepInEx/config/Norvalio.BountyHunterContract.cfg"] = "[4 - Diagnostics]\nDetailed Logs = On\n"
+            [HostRun.ConfigFile] = "[4 - Diagnostics]\nDetailed Logs = On\n"
         };
 
         [Fact]

@@ -46,7 +46,7 @@ namespace BountyHuntercontract.Tests
         {
             int port = HostRun.FreePort();
             HostRun server = HostRun.Server(port, "wait 60\nquit", files: new Dictionary<string, string> { ["adminlist.txt"] = "1001" });
-            const string script = "waitfor Connected to server\ngive FineWood 10\ngive Bronze 2\nbuild BH_BOARDBOUNTY\ninv\nquit";
+            const string script = "waitfor Connected to server\n" + HostRun.BuildBoard + "inv\nquit";
             HostRun admin = HostRun.Client(port, "Alice", 1001, script, "Portuguese_Brazilian");
             HostRun player = HostRun.Client(port, "Bob", 1002, script);
 

@@ -144,7 +144,6 @@ public partial class ZNet : MonoBehaviour
     {
         ZNetPeer peer = new ZNetPeer(socket);
         m_peers.Add(peer);
-        ZRoutedRpc.instance.AddPeer(peer);
         ZDOMan.instance.AddPeer(peer);
         OnNewConnection(peer);
     }
@@ -171,6 +170,8 @@ public partial class ZNet : MonoBehaviour
     private void RPC_PeerInfo(ZNetPeer peer, ZPackage package)
     {
         peer.m_uid = package.ReadLong();
+        // Routed calls reach a peer only once its id is known, so no sender reads as 0.
+        ZRoutedRpc.instance.AddPeer(peer);
         if (m_isServer)
         {
             peer.m_playerName = package.ReadString();
