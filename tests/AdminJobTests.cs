@@ -160,6 +160,7 @@ namespace BountyHuntercontract.Tests
             {
                 Assert.Equal(7, bodies.Count);
                 Assert.All(bodies, body => Assert.Contains("\"username\":\"Board Watch\"", body));
+                Assert.Contains(bodies, body => body.Contains("x1 Dragon egg"));
                 Assert.Equal(new[] { 4, 1, 1, 1 }, new[] { "NEW BOUNTY CONTRACT", "CONTRACT CANCELLED", "CONTRACT REMOVED BY ADMIN", "TARGET SURVIVED THE TIMER" }
                     .Select(title => bodies.Count(body => body.Contains(title))));
             }

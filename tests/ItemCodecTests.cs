@@ -41,6 +41,7 @@ namespace BountyHuntercontract.Tests
         [Theory]
         [InlineData("quality")]
         [InlineData("variant")]
+        [InlineData("durability")]
         [InlineData("crafterId")]
         [InlineData("crafterName")]
         [InlineData("worldLevel")]
@@ -61,6 +62,7 @@ namespace BountyHuntercontract.Tests
                 signed(item);
                 if (difference == "quality") item.m_quality = 3;
                 if (difference == "variant") item.m_variant = 1;
+                if (difference == "durability") item.m_durability = 150f;
                 if (difference == "crafterId") item.m_crafterID = 8;
                 if (difference == "crafterName") item.m_crafterName = "Bo";
                 if (difference == "worldLevel") item.m_worldLevel = 1;

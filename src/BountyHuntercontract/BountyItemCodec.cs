@@ -20,7 +20,7 @@ namespace BountyHuntercontract
             var reward = new BountyRewardItem
             {
                 PrefabName = PrefabName(item),
-                DisplayName = item.m_shared.m_name ?? string.Empty,
+                DisplayName = GetLocalizedItemName(item),
                 Stack = amount,
                 Quality = item.m_quality,
                 Variant = item.m_variant,
@@ -331,6 +331,7 @@ namespace BountyHuntercontract
             if (item.m_dropPrefab == null || PrefabName(item) != signature.PrefabName ||
                 item.m_quality != signature.Quality ||
                 item.m_variant != signature.Variant ||
+                item.m_durability != signature.Durability ||
                 item.m_crafterID != signature.CrafterId ||
                 (item.m_crafterName ?? string.Empty) != signature.CrafterName ||
                 item.m_worldLevel != signature.WorldLevel) return false;
