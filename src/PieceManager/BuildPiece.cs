@@ -47,7 +47,8 @@ public class BuildPiece
 		if (loadedBundles.TryGetValue(fileName, out AssetBundle bundle)) return bundle;
 		Assembly assembly = typeof(BuildPiece).Assembly;
 		string resource = assembly.GetName().Name + "." + folderName + "." + fileName;
-		using Stream stream = assembly.GetManifestResourceStream(resource) ?? throw new FileNotFoundException("Embedded asset bundle not found: " + resource);
+		// Left open: the bundle reads its assets from this stream for as long as it is loaded.
+		Stream stream = assembly.GetManifestResourceStream(resource) ?? throw new FileNotFoundException("Embedded asset bundle not found: " + resource);
 		return loadedBundles[fileName] = AssetBundle.LoadFromStream(stream);
 	}
 

@@ -61,8 +61,9 @@ namespace ServerSync
 			ConfigDescription description = configEntry.Description;
 			if (!description.Tags.OfType<ConfigurationManagerAttributes>().Any())
 			{
-				AccessTools.Property(typeof(ConfigEntryBase), nameof(ConfigEntryBase.Description)).SetValue(configEntry,
-					new ConfigDescription(description.Description, description.Tags.Append(new ConfigurationManagerAttributes()).ToArray()));
+				// Description is get-only, so the tag goes in through the property's backing field.
+				AccessTools.Field(typeof(ConfigEntryBase), "<Description>k__BackingField").SetValue(configEntry,
+					new ConfigDescription(description.Description, description.AcceptableValues, description.Tags.Append(new ConfigurationManagerAttributes()).ToArray()));
 			}
 			configEntry.SettingChanged += (_, _) => OnEntryChanged(syncedEntry);
 			return syncedEntry;

@@ -1,4 +1,4 @@
-// Stand-in for BepInEx's config entries, their definition and description.
+// Stand-in for BepInEx's config entries, their definition, description and acceptable values.
 using System;
 using System.Linq;
 
@@ -21,15 +21,22 @@ namespace BepInEx.Configuration
         public override string ToString() => Section + "." + Key;
     }
 
+    // Only the type is needed: ConfigDescription carries it, nothing here checks values against it.
+    public abstract class AcceptableValueBase
+    {
+    }
+
     public class ConfigDescription
     {
-        public ConfigDescription(string description, params object[] tags)
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
         {
             Description = description ?? string.Empty;
+            AcceptableValues = acceptableValues;
             Tags = tags ?? Array.Empty<object>();
         }
 
         public string Description { get; }
+        public AcceptableValueBase AcceptableValues { get; }
         public object[] Tags { get; }
     }
 
@@ -46,8 +53,7 @@ namespace BepInEx.Configuration
 
         public ConfigFile ConfigFile { get; }
         public ConfigDefinition Definition { get; }
-        // Settable privately so a description can take tags after binding.
-        public ConfigDescription Description { get; private set; }
+        public ConfigDescription Description { get; }
         public Type SettingType { get; }
         public object DefaultValue { get; }
         public abstract object BoxedValue { get; set; }
