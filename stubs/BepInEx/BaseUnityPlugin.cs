@@ -29,7 +29,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
-        public string Location { get; internal set; }
 
         public override string ToString() => $"{Metadata.Name} {Metadata.Version}";
     }
@@ -39,17 +38,13 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>();
-            // A plug-in made outside LoadPlugins still gets an Info of its own.
-            if (!Chainloader.PluginInfos.TryGetValue(metadata.GUID, out PluginInfo info))
+            if (Chainloader.PluginInfos.TryGetValue(metadata.GUID, out PluginInfo info))
             {
-                info = new PluginInfo { Metadata = metadata, Location = GetType().Assembly.Location };
+                info.Instance = this;
             }
-            info.Instance = this;
-            Info = info;
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false, metadata);
         }
 
-        public PluginInfo Info { get; }
         public ConfigFile Config { get; }
     }
 

@@ -23,7 +23,7 @@ namespace BepInEx.Bootstrap
             foreach (Type type in types)
             {
                 BepInPlugin metadata = type.GetCustomAttribute<BepInPlugin>();
-                PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata, Location = assembly.Location };
+                PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata };
             }
             foreach (Type type in types)
             {

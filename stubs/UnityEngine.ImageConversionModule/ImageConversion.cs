@@ -5,11 +5,6 @@ namespace UnityEngine
 {
     public static class ImageConversion
     {
-        public static bool LoadImage(Texture2D tex, byte[] data)
-        {
-            return LoadImage(tex, data, false);
-        }
-
         public static bool LoadImage(Texture2D tex, byte[] data, bool markNonReadable)
         {
             if (tex == null || data == null || !TryReadSize(data, out int width, out int height)) return false;

@@ -10,17 +10,17 @@ namespace UnityEngine
 {
     public enum TextureFormat
     {
-        Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5
+        RGBA32 = 4
     }
 
     public enum FilterMode
     {
-        Point, Bilinear, Trilinear
+        Bilinear
     }
 
     public enum TextureWrapMode
     {
-        Repeat, Clamp
+        Clamp
     }
 
     public partial class Texture : Object
@@ -43,11 +43,9 @@ namespace UnityEngine
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-            format = textureFormat;
             Reinitialize(width, height);
         }
 
-        public TextureFormat format { get; private set; }
         public bool isReadable { get; private set; } = true;
 
         public static Texture2D whiteTexture
@@ -76,8 +74,6 @@ namespace UnityEngine
             Array.Copy(colors, _pixels, colors.Length);
         }
 
-        public void Apply() => Apply(true, false);
-
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
             if (makeNoLongerReadable) isReadable = false;
@@ -89,29 +85,14 @@ namespace UnityEngine
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Rect textureRect => rect;
-        public Vector2 pivot { get; private set; }
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
-        {
-            return new Sprite { texture = texture, rect = rect, pivot = pivot, name = texture?.name ?? string.Empty };
-        }
     }
 
     public partial class Shader : Object
     {
-        public static Shader Find(string name) => new Shader { name = name };
     }
 
     public partial class Material : Object
     {
-        public Material(Shader shader)
-        {
-            this.shader = shader;
-            name = shader?.name ?? string.Empty;
-        }
-
         public Shader shader { get; set; }
     }
 
@@ -119,17 +100,10 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
         public Material[] sharedMaterials { get; set; } = Array.Empty<Material>();
-
-        public Material sharedMaterial
-        {
-            get => sharedMaterials.FirstOrDefault();
-            set => sharedMaterials = new[] { value };
-        }
     }
 
     public partial class Collider : Component
     {
-        public bool enabled { get; set; } = true;
     }
 
     /// <summary>
@@ -170,16 +144,6 @@ namespace UnityEngine
                 Build(childName, childComponents, prefab.transform);
             }
             return _loaded[prefabName] = prefab;
-        }
-
-        public void Unload(bool unloadAllLoadedObjects)
-        {
-            if (unloadAllLoadedObjects)
-            {
-                foreach (GameObject prefab in _loaded.Values) DestroyImmediate(prefab);
-            }
-            _loaded.Clear();
-            destroyed = true;
         }
 
         private static (string name, string[] components) Split(string line)

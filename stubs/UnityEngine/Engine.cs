@@ -145,7 +145,7 @@ namespace UnityEngine
             }
         }
 
-        internal static T Clone<T>(T original, Transform parent, bool worldPositionStays, Vector3? position, Quaternion? rotation) where T : Object
+        internal static T Clone<T>(T original, Vector3? position, Quaternion? rotation) where T : Object
         {
             if (original is null) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject sourceObject = original as GameObject ?? (original as Component)?.gameObject;
@@ -163,15 +163,6 @@ namespace UnityEngine
             foreach (KeyValuePair<object, object> pair in map.ToArray())
             {
                 if (pair.Key is Component && pair.Key is not Transform) CopyFields(pair.Key, pair.Value, map, 0);
-            }
-            if (parent is not null)
-            {
-                copy.transform.Link(parent);
-                if (worldPositionStays)
-                {
-                    copy.transform.position = sourceObject.transform.position;
-                    copy.transform.rotation = sourceObject.transform.rotation;
-                }
             }
             if (position.HasValue) copy.transform.position = position.Value;
             if (rotation.HasValue) copy.transform.rotation = rotation.Value;

@@ -7,32 +7,32 @@ namespace UnityEngine
 {
     public enum FontStyle
     {
-        Normal, Bold, Italic, BoldAndItalic
+        Bold
     }
 
     public enum TextAnchor
     {
-        UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight
+        UpperLeft, MiddleCenter, LowerLeft
     }
 
     public enum TextClipping
     {
-        Overflow, Clip
+        Clip
     }
 
     public enum ScaleMode
     {
-        StretchToFill, ScaleAndCrop, ScaleToFit
+        StretchToFill
     }
 
     public enum FocusType
     {
-        Keyboard, Passive
+        Passive
     }
 
     public enum EventType
     {
-        MouseDown, MouseUp, MouseMove, MouseDrag, KeyDown, KeyUp, ScrollWheel, Repaint, Layout, Used, Ignore
+        MouseDown, MouseUp, MouseDrag, Repaint, Used
     }
 
     public partial class GUIContent
@@ -43,10 +43,7 @@ namespace UnityEngine
 
         public GUIContent(string text) => this.text = text;
 
-        public GUIContent(string text, string tooltip) : this(text) => this.tooltip = tooltip;
-
         public string text { get; set; } = string.Empty;
-        public string tooltip { get; set; } = string.Empty;
         public static GUIContent none => new GUIContent();
     }
 
@@ -109,7 +106,6 @@ namespace UnityEngine
             fixedHeight = other.fixedHeight;
         }
 
-        public static GUIStyle none => new GUIStyle();
         public string name { get; set; } = string.Empty;
         public GUIStyleState normal { get; set; } = new GUIStyleState();
         public GUIStyleState hover { get; set; } = new GUIStyleState();
@@ -440,12 +436,10 @@ namespace UnityEngine
         {
         }
 
-        public static void Label(Rect position, string text) => GuiRecorder.Record("label", text, position);
         public static void Label(Rect position, string text, GUIStyle style) => GuiRecorder.Record("label", text, position);
         public static void Box(Rect position, string text) => GuiRecorder.Record("box", text, position);
         public static void Box(Rect position, string text, GUIStyle style) => GuiRecorder.Record("box", text, position);
         public static void Box(Rect position, GUIContent content) => GuiRecorder.Record("box", content?.text, position);
-        public static bool Button(Rect position, string text) => GuiRecorder.Pressed(GuiRecorder.Record("button", text, position));
         public static bool Button(Rect position, GUIContent content, GUIStyle style) => GuiRecorder.Pressed(GuiRecorder.Record("button", content?.text, position));
         public static void DrawTexture(Rect position, Texture image) => GuiRecorder.Record("texture", image?.name, position);
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) => DrawTexture(position, image);
@@ -459,7 +453,6 @@ namespace UnityEngine
         public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption("expandWidth", expand ? 1f : 0f);
 
         public static void BeginHorizontal(params GUILayoutOption[] options) => Gui.BeginGroup(true, options);
-        public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) => Gui.BeginGroup(true, options);
         public static void EndHorizontal() => Gui.EndGroup();
         public static void BeginVertical(params GUILayoutOption[] options) => Gui.BeginGroup(false, options);
         public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) => Gui.BeginGroup(false, options);
@@ -502,8 +495,6 @@ namespace UnityEngine
         {
             return GuiRecorder.Pressed(GuiRecorder.Record("button", text, Gui.Allocate(Gui.TextWidth(text), Gui.TextHeight(text), options)));
         }
-
-        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => Toggle(value, text, null, options);
 
         public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options)
         {

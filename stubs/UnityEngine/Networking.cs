@@ -42,12 +42,10 @@ namespace UnityEngine.Networking
 
     public sealed class UnityWebRequestAsyncOperation : AsyncOperation
     {
-        public UnityWebRequest webRequest { get; internal set; }
     }
 
     public sealed class UnityWebRequest : IDisposable
     {
-        public const string kHttpVerbGET = "GET";
         public const string kHttpVerbPOST = "POST";
 
         public enum Result
@@ -55,8 +53,7 @@ namespace UnityEngine.Networking
             InProgress,
             Success,
             ConnectionError,
-            ProtocolError,
-            DataProcessingError
+            ProtocolError
         }
 
         /// <summary>A certificate that fails validation is trusted only for a loopback host (a local test listener).</summary>
@@ -73,10 +70,6 @@ namespace UnityEngine.Networking
         private Dictionary<string, string> _responseHeaders;
         private readonly CancellationTokenSource _cancel = new CancellationTokenSource();
 
-        public UnityWebRequest(string url) : this(url, kHttpVerbGET)
-        {
-        }
-
         public UnityWebRequest(string url, string method)
         {
             this.url = url;
@@ -92,7 +85,6 @@ namespace UnityEngine.Networking
         public long responseCode { get; private set; }
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
-        public bool isDone { get; private set; }
 
         public void SetRequestHeader(string name, string value) => _requestHeaders[name] = value;
 
@@ -100,10 +92,9 @@ namespace UnityEngine.Networking
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
-            UnityWebRequestAsyncOperation operation = new UnityWebRequestAsyncOperation { webRequest = this };
+            UnityWebRequestAsyncOperation operation = new UnityWebRequestAsyncOperation();
             Task.Run(Send).ContinueWith(task => FrameLoop.Post(() =>
             {
-                isDone = true;
                 operation.isDone = true;
             }));
             return operation;

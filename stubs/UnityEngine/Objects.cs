@@ -1,4 +1,5 @@
-// Stands in for the engine's object model: Object, GameObject, Component, Transform, Behaviour, MonoBehaviour.
+// Stands in for the engine's object model: HideFlags, SerializeField, Object, ScriptableObject, GameObject, Component,
+// Behaviour, MonoBehaviour and Transform.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -9,7 +10,6 @@ namespace UnityEngine
 {
     public enum HideFlags
     {
-        None = 0,
         HideAndDontSave = 61
     }
 
@@ -45,16 +45,12 @@ namespace UnityEngine
         }
 
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => !IsNull(o);
         public override bool Equals(object other) => other is Object o ? this == o : other is null && IsNull(this);
         public override int GetHashCode() => _id;
         public override string ToString() => name + " (" + GetType().FullName + ")";
 
-        public static T Instantiate<T>(T original) where T : Object => Engine.Clone(original, null, true, null, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Engine.Clone(original, parent, false, null, null);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => Engine.Clone(original, parent, worldPositionStays, null, null);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Engine.Clone(original, null, true, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => Engine.Clone(original, parent, true, position, rotation);
+        public static T Instantiate<T>(T original) where T : Object => Engine.Clone(original, null, null);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Engine.Clone(original, position, rotation);
 
         /// <summary>Takes effect at the end of the current (or next) frame.</summary>
         public static void Destroy(Object obj)
@@ -92,10 +88,6 @@ namespace UnityEngine
         /// <summary>Part of a loaded asset (a prefab), not of the scene: its components never Awake.</summary>
         internal bool isAsset;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -103,13 +95,7 @@ namespace UnityEngine
             Engine.Register(this);
         }
 
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (Type type in components) AddComponent(type);
-        }
-
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
         public bool activeSelf => activeSelfValue;
         public bool activeInHierarchy => activeSelfValue && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
         internal bool InScene => !destroyed && !transform.root.gameObject.isAsset;
@@ -140,10 +126,7 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault(c => !((Object)(object)c).destroyed);
-        public Component GetComponent(Type type) => components.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c));
         public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
-
-        public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
 
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
@@ -174,9 +157,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => owner.GetComponent<T>();
-        public Component GetComponent(Type type) => owner.GetComponent(type);
-        public T[] GetComponents<T>() => owner.GetComponents<T>();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => owner.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => owner.GetComponentsInChildren<T>(includeInactive);
     }
 
@@ -205,8 +185,6 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine) => Coroutines.Start(this, routine);
 
         public void StopCoroutine(Coroutine routine) => Coroutines.Stop(this, routine);
-
-        public void StopCoroutine(IEnumerator routine) => Coroutines.Stop(this, routine);
     }
 
     public sealed partial class Transform : Component, IEnumerable
@@ -229,8 +207,6 @@ namespace UnityEngine
         }
 
         public Transform root => _parent is null ? this : _parent.root;
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
         public Vector3 lossyScale => _parent is null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
 
@@ -257,8 +233,6 @@ namespace UnityEngine
             return new Vector3(local.x / scale.x, local.y / scale.y, local.z / scale.z);
         }
 
-        public void SetParent(Transform parent) => SetParent(parent, true);
-
         public void SetParent(Transform parent, bool worldPositionStays)
         {
             bool wasActive = gameObject.activeInHierarchy;
@@ -280,18 +254,6 @@ namespace UnityEngine
             _parent?.children.Remove(this);
             _parent = parent;
             parent?.children.Add(this);
-        }
-
-        /// <summary>Finds a descendant by a '/'-separated path of child names.</summary>
-        public Transform Find(string path)
-        {
-            Transform current = this;
-            foreach (string part in path.Split('/'))
-            {
-                current = current.children.FirstOrDefault(child => child.name == part);
-                if (current is null) return null;
-            }
-            return current;
         }
     }
 }

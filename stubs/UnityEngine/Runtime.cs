@@ -1,4 +1,5 @@
-// Stands in for the engine's frame loop, time, coroutines, logging, application paths, player prefs, input, cursor and screen.
+// Stands in for the engine's frame loop, time, coroutines, logging, application paths, player prefs, input, cursor and
+// screen, plus UnityEngine.SceneManagement's Scene and UnityEngine.UI's Graphic, kept empty for the plug-in's using lines.
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
@@ -85,7 +86,6 @@ namespace UnityEngine
     {
         internal readonly MonoBehaviour owner;
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
-        internal IEnumerator routine;
         internal object waitingOn;
         internal int lastFrame = -1;
         internal bool done;
@@ -93,17 +93,8 @@ namespace UnityEngine
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             this.owner = owner;
-            this.routine = routine;
             stack.Push(routine);
         }
-    }
-
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float seconds;
-        internal float until = -1f;
-
-        public WaitForSeconds(float seconds) => this.seconds = seconds;
     }
 
     public abstract class CustomYieldInstruction : IEnumerator
@@ -139,7 +130,6 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; internal set; }
-        public float progress => isDone ? 1f : 0f;
     }
 
     /// <summary>Runs coroutines: to the first yield at start, then one step a frame until their wait is over.</summary>
@@ -157,11 +147,11 @@ namespace UnityEngine
             return coroutine;
         }
 
-        internal static void Stop(MonoBehaviour owner, object routine)
+        internal static void Stop(MonoBehaviour owner, Coroutine routine)
         {
             lock (Running)
             {
-                foreach (Coroutine c in Running.Where(c => c.owner == (object)owner && (c == routine || c.routine == routine)).ToArray()) Finish(c);
+                foreach (Coroutine c in Running.Where(c => c.owner == (object)owner && c == routine).ToArray()) Finish(c);
             }
         }
 
@@ -195,8 +185,6 @@ namespace UnityEngine
         {
             switch (instruction)
             {
-                case WaitForSeconds wait:
-                    return Time.time < wait.until;
                 case CustomYieldInstruction custom:
                     return custom.keepWaiting;
                 case AsyncOperation operation:
@@ -238,7 +226,6 @@ namespace UnityEngine
                     coroutine.stack.Push(nested);
                     continue;
                 }
-                if (current is WaitForSeconds wait) wait.until = Time.time + wait.seconds;
                 if (current is CustomYieldInstruction custom && !custom.keepWaiting) continue;
                 if (current is AsyncOperation { isDone: true }) continue;
                 coroutine.waitingOn = current;
@@ -249,9 +236,7 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
         public static void LogWarning(object message) => Console.WriteLine(message);
-        public static void LogError(object message) => Console.WriteLine(message);
         public static void LogException(Exception exception) => Console.WriteLine(exception);
     }
 
@@ -292,13 +277,9 @@ namespace UnityEngine
 
         internal static void Unload() => _values = null;
 
-        public static bool HasKey(string key) => Values.ContainsKey(key);
         public static float GetFloat(string key, float defaultValue = 0f) => Values.TryGetValue(key, out string v) && float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out float f) ? f : defaultValue;
-        public static int GetInt(string key, int defaultValue = 0) => Values.TryGetValue(key, out string v) && int.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out int i) ? i : defaultValue;
         public static string GetString(string key, string defaultValue = "") => Values.TryGetValue(key, out string v) ? v : defaultValue;
         public static void SetFloat(string key, float value) => Values[key] = value.ToString("R", CultureInfo.InvariantCulture);
-        public static void SetInt(string key, int value) => Values[key] = value.ToString(CultureInfo.InvariantCulture);
-        public static void SetString(string key, string value) => Values[key] = value;
 
         public static void Save()
         {
@@ -309,13 +290,7 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None, Backspace, Tab, Return, Escape, Space, Delete, Insert, Home, End, PageUp, PageDown,
-        UpArrow, DownArrow, LeftArrow, RightArrow,
-        Alpha0, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-        A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
-        LeftShift, RightShift, LeftControl, RightControl, LeftAlt, RightAlt,
-        Mouse0, Mouse1, Mouse2
+        Escape
     }
 
     public static class Input
@@ -325,7 +300,7 @@ namespace UnityEngine
 
         public static Vector3 mousePosition { get; set; }
 
-        /// <summary>GetKeyDown and GetKey answer true for the key during the next frame.</summary>
+        /// <summary>GetKeyDown answers true for the key during the next frame.</summary>
         public static void SimulateKeyDown(KeyCode key) => Pending.Enqueue(key);
 
         internal static void BeginFrame()
@@ -335,14 +310,12 @@ namespace UnityEngine
         }
 
         public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
-        public static bool GetKey(KeyCode key) => Down.Contains(key);
     }
 
     public enum CursorLockMode
     {
         None,
-        Locked,
-        Confined
+        Locked
     }
 
     public static class Cursor
@@ -362,12 +335,6 @@ namespace UnityEngine.SceneManagement
 {
     public struct Scene
     {
-        public string name => "main";
-    }
-
-    public static class SceneManager
-    {
-        public static Scene GetActiveScene() => default;
     }
 }
 

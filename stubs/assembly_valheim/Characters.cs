@@ -22,11 +22,7 @@ public partial class Heightmap : MonoBehaviour
     public enum Biome
     {
         None = 0,
-        Meadows = 1,
-        Swamp = 2,
-        Mountain = 4,
-        BlackForest = 8,
-        Plains = 16
+        Meadows = 1
     }
 }
 
@@ -143,8 +139,6 @@ public partial class Humanoid : Character
     protected Inventory m_inventory = new Inventory("Inventory", 8, 4);
 
     public Inventory GetInventory() => m_inventory;
-
-    public bool IsItemEquipped(ItemDrop.ItemData item) => item != null && item.m_equipped;
 }
 
 public partial class Player : Humanoid

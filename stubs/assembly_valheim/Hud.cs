@@ -72,9 +72,6 @@ public partial class Minimap : MonoBehaviour
 
     public enum PinType
     {
-        Icon0 = 0,
-        Death = 4,
-        Bed = 5,
         Player = 12
     }
 
@@ -112,9 +109,6 @@ public partial class Terminal : MonoBehaviour
         public string[] Args;
         public string FullLine;
         public Terminal Context;
-
-        public int Length => Args.Length;
-        public string this[int index] => Args[index];
     }
 
     public partial class ConsoleCommand
@@ -187,8 +181,6 @@ public partial class InventoryGui : MonoBehaviour
     private bool m_visible;
 
     private void Awake() => instance = this;
-
-    public static bool IsVisible() => instance != null && instance.m_visible;
 
     public void Show()
     {

@@ -48,7 +48,6 @@ public partial class ItemDrop : MonoBehaviour
         public partial class SharedData
         {
             public string m_name = string.Empty;
-            public string m_description = string.Empty;
             public int m_maxStackSize = 1;
             public int m_maxQuality = 1;
             public float m_maxDurability;
@@ -130,13 +129,6 @@ public partial class Inventory
             m_inventory.Add(part);
             remaining -= part.m_stack;
         }
-        Changed();
-        return true;
-    }
-
-    public bool RemoveItem(ItemDrop.ItemData item)
-    {
-        if (!m_inventory.Remove(item)) return false;
         Changed();
         return true;
     }

@@ -30,7 +30,6 @@ public partial class ZNetView : MonoBehaviour
     }
 
     public ZDO GetZDO() => m_zdo;
-    public bool IsValid() => m_zdo != null;
     public bool IsOwner() => m_zdo != null && ZDOMan.instance != null && m_zdo.GetOwner() == ZDOMan.instance.GetSessionID();
 }
 

@@ -221,7 +221,6 @@ public partial class ZNet : MonoBehaviour
     }
 
     public bool IsServer() => m_isServer;
-    public bool IsDedicated() => m_isServer;
     public List<ZNetPeer> GetPeers() => m_peers;
     public ZNetPeer GetPeer(long uid) => m_peers.FirstOrDefault(peer => peer.m_uid == uid);
     public long GetWorldUID() => m_worldUID;
