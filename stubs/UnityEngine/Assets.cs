@@ -82,8 +82,8 @@ namespace UnityEngine
 
     public sealed partial class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
+        public Texture2D texture { get; }
+        public Rect rect { get; }
         public Rect textureRect => rect;
     }
 
