@@ -143,7 +143,10 @@ namespace BountyHuntercontract.Tests
             int port = HostRun.FreePort();
             string cfg = "[4 - Diagnostics]\nEnable 5 Second Test Contracts = On\nTest Contract Duration Seconds = 8\n[5 - Discord Webhook]\nEnabled = On\nLanguage = English\nUsername = Board Watch\nNotify Admin Removed = On\n" +
                 "Webhook URL = https://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/api/webhooks/1/token\n";
+            // The server runs under a culture with another calendar; the embeds' timestamps stay ISO-8601.
+            Environment.SetEnvironmentVariable("LC_ALL", "th_TH.UTF-8");
             HostRun server = HostRun.Server(port, "wait 90\nquit", files: Files(cfg));
+            Environment.SetEnvironmentVariable("LC_ALL", null);
             HostRun bob = HostRun.Client(port, "Bob", 1002, "waitfor Connected 40\nwait 90\nquit");
             // Carol takes the third contract, so that its time runs out with a hunter: the target survives it.
             HostRun carol = HostRun.Client(port, "Carol", 1003, "waitfor Connected 40\nwaitfor NEW BOUNTY 60\nwaitfor NEW BOUNTY 60\nwaitfor NEW BOUNTY 60\nuse\nclick Contracts and claims\nwaitfor Accept contract 10\nclick Accept contract\nwait 60\nquit");
@@ -161,6 +164,7 @@ namespace BountyHuntercontract.Tests
                 Assert.Equal(7, bodies.Count);
                 Assert.All(bodies, body => Assert.Contains("\"username\":\"Board Watch\"", body));
                 Assert.Contains(bodies, body => body.Contains("x1 Dragon egg"));
+                Assert.All(bodies, body => Assert.Contains("\"timestamp\":\"" + DateTime.UtcNow.Year + "-", body));
                 Assert.Equal(new[] { 4, 1, 1, 1 }, new[] { "NEW BOUNTY CONTRACT", "CONTRACT CANCELLED", "CONTRACT REMOVED BY ADMIN", "TARGET SURVIVED THE TIMER" }
                     .Select(title => bodies.Count(body => body.Contains(title))));
             }

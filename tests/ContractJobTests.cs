@@ -167,15 +167,16 @@ namespace BountyHuntercontract.Tests
             string root = HostRun.NewRoot();
             int port = HostRun.FreePort();
             HostRun server = Server(port, root, "", "waitfor Player Alice left 120\nwait 1\nquit");
-            HostRun alice = Client(port, "Alice", Board + "give DragonEgg 1\ngive Coins 300\ngive Wood 5\nuse\nwaitfor Carol 40\nwaitfor Bob 40\n" + Publish("Bob", "Dragon egg") +
-                Cancel + "click Publish\nwait 0.3\n" + Publish("Bob", "Wood") + "click Contracts and claims\nwaitfor Active hunters: Carol 40\n");
+            HostRun alice = Client(port, "Alice", Board + "give DragonEgg 1\ngive Coins 300\ngive Wood 5\nuse\nwaitfor Carol 40\nwaitfor Bob 40\nclick Global registry\nwait 1\nclick Publish\nwait 0.3\n" +
+                Publish("Bob", "Dragon egg") + Cancel + "click Global registry\nwaitfor Cancelled by the creator 20\nclick Publish\nwait 0.3\n" + Publish("Bob", "Wood") + "click Contracts and claims\nwaitfor Active hunters: Carol 40\n");
             HostRun bob = Client(port, "Bob", "waitfor Connected to server 40\nwaitfor NEW HUNTER 60\n");
             HostRun carol = Client(port, "Carol", Board + "use\nwaitfor Wood 60\nclick Contracts and claims\nwait 0.5\nclick Accept contract\nwaitfor accepted 40\n");
             Outputs(server, true, alice, bob, carol);
 
-            // After a restart the open contract, statistics and history are back; Alice cancels it while Carol is away.
+            // After a restart the open contract, statistics and history are back; Carol looks in and leaves, and Alice cancels it while Carol is away.
             port = HostRun.FreePort();
             server = Server(port, root, "", "waitfor Player Alice left 120\nwait 1\nquit");
+            HostRun.FinishAll(60, Client(port, "Carol", "waitfor Connected to server 40\nwait 3\n"));
             alice = Client(port, "Alice", Board + "use\nclick Contracts and claims\nwaitfor Active hunters: Carol 40\nclick Players\nwait 0.5\nscreen\n" +
                 "type \"Search player\" car\nwait 0.5\nscreen\nclick Global registry\nwaitfor Published by Alice against Bob 40\nscreen\n" + Cancel);
             string aliceOutput = Outputs(server, true, alice)[0];

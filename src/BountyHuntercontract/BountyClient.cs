@@ -70,6 +70,8 @@ internal static class BountyClient
         // this one.
         if (_lastPlayerId != playerId || _lastNetworkGeneration != generation)
         {
+            // Announcements queued while no player existed on this connection are kept for it.
+            if (_lastNetworkGeneration != generation) PersonalAnnouncementQueue.Clear();
             _lastPlayerId = playerId;
             _lastNetworkGeneration = generation;
             // Setting both timers to 999 makes the hello go out on this same frame. A position
@@ -85,7 +87,6 @@ internal static class BountyClient
             GlobalStatistics = new BountyGlobalStats();
             LocalLastHits.Clear();
             CompletionAnnouncementsShown.Clear();
-            PersonalAnnouncementQueue.Clear();
             _personalAnnouncementCooldown = 0f;
             _pvpUiForced = false;
             ClearAllPins();
@@ -311,7 +312,7 @@ internal static class BountyClient
             int finishedTotal = GlobalStatistics.TotalContractsCompleted + GlobalStatistics.TotalContractsCancelled + GlobalStatistics.TotalContractsExpired;
             // If more contracts have finished but no history came with the packet, the cached
             // history is marked stale. The next RequestHistory then fetches it again.
-            if (!historyReceived && finishedTotal != previousFinishedTotal && History.Count > 0)
+            if (!historyReceived && finishedTotal != previousFinishedTotal)
             {
                 HistoryLoaded = false;
             }
@@ -696,7 +697,7 @@ internal static class BountyClient
     private static void AdvanceLocalContractTimers(float deltaTime)
     {
         if (deltaTime <= 0f) return;
-        long elapsed = TimeSpan.FromSeconds(deltaTime).Ticks;
+        long elapsed = (long)(deltaTime * TimeSpan.TicksPerSecond);
         if (elapsed <= 0) return;
         foreach (BountyContract contract in Contracts)
         {

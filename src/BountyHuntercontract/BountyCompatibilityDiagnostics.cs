@@ -626,7 +626,7 @@ namespace BountyHuntercontract
                     // call path.
                     if (assembly == null || assembly == self) continue;
                     string name = assembly.GetName().Name ?? string.Empty;
-                    if (name == "Assembly-CSharp" || name.StartsWith("Unity", StringComparison.OrdinalIgnoreCase) ||
+                    if (name == "Assembly-CSharp" || name == "assembly_valheim" || name.StartsWith("Unity", StringComparison.OrdinalIgnoreCase) ||
                         name.StartsWith("System", StringComparison.OrdinalIgnoreCase) || name == "mscorlib" ||
                         name == "0Harmony" || name == "BepInEx.Core") continue;
                     return name + ":" + declaring.FullName + "." + method.Name;

@@ -633,7 +633,7 @@ namespace BountyHuntercontract
             DateTime timestamp = timestampTicks <= DateTime.MinValue.Ticks || timestampTicks >= DateTime.MaxValue.Ticks
                 ? DateTime.UtcNow
                 : new DateTime(timestampTicks, DateTimeKind.Utc);
-            sb.Append("\"timestamp\":\"").Append(Json(timestamp.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"))).Append("\"");
+            sb.Append("\"timestamp\":\"").Append(Json(timestamp.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture))).Append("\"");
             sb.Append("}]}");
 
             return sb.ToString();

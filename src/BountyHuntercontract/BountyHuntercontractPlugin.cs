@@ -23,7 +23,7 @@ public sealed class BountyHuntercontractPlugin : BaseUnityPlugin
     internal const string ModGUID = Author + "." + ModName;
 
     internal static BountyHuntercontractPlugin Instance = null!;
-    internal static readonly ManualLogSource Log = Logger.CreateLogSource(ModName);
+    internal static readonly ManualLogSource Log = BepInEx.Logging.Logger.CreateLogSource(ModName);
     /// <summary>
     /// MinimumRequiredVersion equals CurrentVersion, so ServerSync only accepts peers running this
     /// exact version. Raising ModVersion locks out every older client.
@@ -187,16 +187,17 @@ public sealed class BountyHuntercontractPlugin : BaseUnityPlugin
         string filter = ModGUID + ".cfg";
         string path = Path.Combine(Paths.ConfigPath, filter);
         _watcher = new FileSystemWatcher(Paths.ConfigPath, filter);
-        _watcher.Changed += (_, _) =>
+        FileSystemEventHandler reload = (_, _) =>
         {
-            // Changed can fire while the file is being replaced or deleted. Skipping a missing
+            // Each event can fire while the file is being replaced or deleted. Skipping a missing
             // file avoids reloading from nothing.
             if (!File.Exists(path)) return;
             try { Config.Reload(); }
             catch (Exception ex) { BountyDiagnostics.Error("CONFIG", "Failed to reload configuration: " + ex.Message); }
         };
-        _watcher.Created += (_, _) => Config.Reload();
-        _watcher.Renamed += (_, _) => Config.Reload();
+        _watcher.Changed += reload;
+        _watcher.Created += reload;
+        _watcher.Renamed += reload.Invoke;
         // Routing watcher events through the BepInEx synchronizing object runs Config.Reload on
         // the Unity main thread instead of a thread-pool thread.
         _watcher.SynchronizingObject = ThreadingHelper.SynchronizingObject;

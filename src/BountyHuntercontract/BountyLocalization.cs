@@ -195,6 +195,7 @@ namespace BountyHuntercontract
                 new KeyValuePair<string, string>("CONTRACT COMPLETED!", "CONTRATO CONCLUÍDO!"),
                 new KeyValuePair<string, string>("YOU SURVIVED THE CONTRACT!", "VOCÊ SOBREVIVEU AO CONTRATO!"),
                 new KeyValuePair<string, string>("THE TARGET SURVIVED!", "O ALVO SOBREVIVEU!"),
+                new KeyValuePair<string, string>("THE TARGET SURVIVED", "O ALVO SOBREVIVEU"),
                 new KeyValuePair<string, string>("The world is not ready yet. Try again.", "O mundo ainda não está pronto. Tente novamente."),
                 new KeyValuePair<string, string>("You cannot publish a contract against yourself.", "Você não pode publicar um contrato contra si mesmo."),
                 new KeyValuePair<string, string>("The number of hunters must be between 1 and 5.", "O número de caçadores deve estar entre 1 e 5."),

@@ -1474,7 +1474,8 @@ namespace BountyHuntercontract
         private static void DeliverPendingRewards(long playerId)
         {
             BountyPlayerInfo player;
-            if (!PlayersById.TryGetValue(playerId, out player) || !player.Connected) return;
+            // A player who left keeps the connected flag for up to 45 seconds; their peer is gone at once.
+            if (!PlayersById.TryGetValue(playerId, out player) || !player.Connected || !PeerOwnsPlayerId(player.PeerId, playerId)) return;
 
             List<PendingReward> rewards = PendingRewards.Where(reward => reward.PlayerId == playerId).ToList();
             if (rewards.Count == 0) return;
