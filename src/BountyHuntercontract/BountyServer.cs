@@ -1474,11 +1474,11 @@ namespace BountyHuntercontract
         private static void DeliverPendingRewards(long playerId)
         {
             BountyPlayerInfo player;
-            // A player who left keeps the connected flag for up to 45 seconds; their peer is gone at once.
-            if (!PlayersById.TryGetValue(playerId, out player) || !player.Connected || !PeerOwnsPlayerId(player.PeerId, playerId)) return;
+            if (!PlayersById.TryGetValue(playerId, out player) || !player.Connected) return;
 
             List<PendingReward> rewards = PendingRewards.Where(reward => reward.PlayerId == playerId).ToList();
-            if (rewards.Count == 0) return;
+            // A player who left keeps the connected flag for up to 45 seconds; their peer is gone at once.
+            if (rewards.Count == 0 || !PeerOwnsPlayerId(player.PeerId, playerId)) return;
 
             foreach (PendingReward reward in rewards)
             {
