@@ -171,8 +171,8 @@ public sealed class BountyHuntercontractPlugin : BaseUnityPlugin
     {
         // The suffix is appended to every description so the config file shows whether a value
         // follows the server.
-        ConfigDescription description2 = new(description + (synchronized ? " [Synced with Server]" : " [Not Synced with Server]"));
-        ConfigEntry<T> config = Config.Bind(section, key, value, description2);
+        ConfigDescription configDescription = new(description + (synchronized ? " [Synced with Server]" : " [Not Synced with Server]"));
+        ConfigEntry<T> config = Config.Bind(section, key, value, configDescription);
         SyncedConfigEntry<T> syncedConfigEntry = ConfigSync.AddConfigEntry(config);
         // A false value keeps the entry registered with ServerSync but local to each machine. The
         // webhook URL and the diagnostics switches rely on this so they never leave the server.
@@ -203,4 +203,4 @@ public sealed class BountyHuntercontractPlugin : BaseUnityPlugin
         _watcher.SynchronizingObject = ThreadingHelper.SynchronizingObject;
         _watcher.EnableRaisingEvents = true;
     }
-};
+}

@@ -677,8 +677,8 @@ namespace BountyHuntercontract
                 return new List<string> { "Uso: bhc debug [on|off|status]" };
             }
 
-            string mode2 = tokens.Count > 1 ? tokens[tokens.Count - 1].ToLowerInvariant() : (tokens.Count == 1 && IsRemovalMode(tokens[0]) ? tokens[0].ToLowerInvariant() : "auto");
-            if (!IsRemovalMode(mode2)) return new List<string> { "Modo de recompensa inválido. Usa auto, creator, winner, target o destroy." };
+            string rewardMode = tokens.Count > 1 ? tokens[tokens.Count - 1].ToLowerInvariant() : (tokens.Count == 1 && IsRemovalMode(tokens[0]) ? tokens[0].ToLowerInvariant() : "auto");
+            if (!IsRemovalMode(rewardMode)) return new List<string> { "Modo de recompensa inválido. Usa auto, creator, winner, target o destroy." };
 
             List<BountyContract> selected = new List<BountyContract>();
             if (action == "remove")
@@ -706,12 +706,12 @@ namespace BountyHuntercontract
             int removed = 0;
             foreach (BountyContract contract in selected.ToList())
             {
-                if (AdminRemoveContract(contract, mode2)) removed++;
+                if (AdminRemoveContract(contract, rewardMode)) removed++;
             }
             Save();
             BroadcastState();
             DeliverPendingRewards();
-            return new List<string> { "BHC: eliminados " + removed + " contrato(s). Modo de recompensa: " + mode2 + "." };
+            return new List<string> { "BHC: eliminados " + removed + " contrato(s). Modo de recompensa: " + rewardMode + "." };
         }
 
         private static bool IsRemovalMode(string value)
