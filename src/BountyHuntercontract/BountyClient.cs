@@ -159,14 +159,14 @@ internal static class BountyClient
     {
         if (Player.m_localPlayer == null) return;
         BountyDiagnostics.Detailed("CLIENT", "Sending Hello. " + BountyDiagnostics.LocalIdentity() + ".");
-        BountyNetwork.SendToServer("BHC_Hello", CreateIdentifiedPackage());
+        BountyNetwork.SendToServer(BountyNetwork.RpcHello, CreateIdentifiedPackage());
     }
 
     internal static void RequestState()
     {
         if (Player.m_localPlayer == null) return;
         BountyDiagnostics.Detailed("CLIENT", "Requesting complete bounty state. " + BountyDiagnostics.LocalIdentity() + ".");
-        BountyNetwork.SendToServer("BHC_RequestState", CreateIdentifiedPackage());
+        BountyNetwork.SendToServer(BountyNetwork.RpcRequestState, CreateIdentifiedPackage());
     }
 
     internal static void RequestHistory(bool force = false)
@@ -179,7 +179,7 @@ internal static class BountyClient
         if (HistoryLoaded && !force) return;
         _historyRequestPending = true;
         BountyDiagnostics.Detailed("CLIENT", "Requesting bounty history on demand. " + BountyDiagnostics.LocalIdentity() + ".");
-        BountyNetwork.SendToServer("BHC_RequestHistory", CreateIdentifiedPackage());
+        BountyNetwork.SendToServer(BountyNetwork.RpcRequestHistory, CreateIdentifiedPackage());
     }
 
     internal static void RequestCreate(long targetPlayerId, BountyRewardItem reward, int maximumHunters, int durationMinutes)
@@ -191,7 +191,7 @@ internal static class BountyClient
         package.Write(maximumHunters);
         package.Write(durationMinutes);
         BountyDiagnostics.Info("CLIENT", "Create requested target=" + targetPlayerId + " reward='" + BountyItemCodec.Describe(reward, false) + "' maxHunters=" + maximumHunters + " durationMinutes=" + durationMinutes + " by " + BountyDiagnostics.LocalIdentity() + ".");
-        BountyNetwork.SendToServer("BHC_CreateIntent", package);
+        BountyNetwork.SendToServer(BountyNetwork.RpcCreateIntent, package);
     }
 
     internal static void RequestAccept(string contractId)
@@ -200,7 +200,7 @@ internal static class BountyClient
         var package = CreateIdentifiedPackage();
         package.Write(contractId);
         BountyDiagnostics.Info("CLIENT", "Accept requested contract=" + contractId + " by " + BountyDiagnostics.LocalIdentity() + ".");
-        BountyNetwork.SendToServer("BHC_AcceptContract", package);
+        BountyNetwork.SendToServer(BountyNetwork.RpcAcceptContract, package);
     }
 
     internal static void RequestLeave(string contractId)
@@ -209,7 +209,7 @@ internal static class BountyClient
         var package = CreateIdentifiedPackage();
         package.Write(contractId);
         BountyDiagnostics.Info("CLIENT", "Leave requested contract=" + contractId + " by " + BountyDiagnostics.LocalIdentity() + ".");
-        BountyNetwork.SendToServer("BHC_LeaveContract", package);
+        BountyNetwork.SendToServer(BountyNetwork.RpcLeaveContract, package);
     }
 
     internal static void RequestCancel(string contractId)
@@ -218,7 +218,7 @@ internal static class BountyClient
         var package = CreateIdentifiedPackage();
         package.Write(contractId);
         BountyDiagnostics.Info("CLIENT", "Cancel requested contract=" + contractId + " by " + BountyDiagnostics.LocalIdentity() + ".");
-        BountyNetwork.SendToServer("BHC_CancelContract", package);
+        BountyNetwork.SendToServer(BountyNetwork.RpcCancelContract, package);
     }
 
     internal static void RequestAdminCommand(string command)
@@ -227,7 +227,7 @@ internal static class BountyClient
         var package = CreateIdentifiedPackage();
         package.Write(command ?? string.Empty);
         BountyDiagnostics.Info("ADMIN", "Admin command requested: " + command + " by " + BountyDiagnostics.LocalIdentity() + ".");
-        BountyNetwork.SendToServer("BHC_AdminCommand", package);
+        BountyNetwork.SendToServer(BountyNetwork.RpcAdminCommand, package);
     }
 
     internal static void RequestClaim(string contractId)
@@ -236,7 +236,7 @@ internal static class BountyClient
         var package = CreateIdentifiedPackage();
         package.Write(contractId);
         BountyDiagnostics.Info("CLAIM", "Reward claim requested contract=" + contractId + " by " + BountyDiagnostics.LocalIdentity() + ".");
-        BountyNetwork.SendToServer("BHC_ClaimReward", package);
+        BountyNetwork.SendToServer(BountyNetwork.RpcClaimReward, package);
     }
 
     internal static void RequestClaimBond(string contractId)
@@ -245,7 +245,7 @@ internal static class BountyClient
         var package = CreateIdentifiedPackage();
         package.Write(contractId);
         BountyDiagnostics.Info("BOND", "Bond claim requested contract=" + contractId + " by " + BountyDiagnostics.LocalIdentity() + ".");
-        BountyNetwork.SendToServer("BHC_ClaimBond", package);
+        BountyNetwork.SendToServer(BountyNetwork.RpcClaimBond, package);
     }
 
     internal static void RpcState(long sender, ZPackage package)
@@ -255,9 +255,9 @@ internal static class BountyClient
         try
         {
             int version = package.ReadInt();
-            // Packets with a format version above 6 are ignored, and the previous state is kept as
-            // it was.
-            if (version > 6) return;
+            // Packets with a format version above DataVersion are ignored, and the previous state
+            // is kept as it was.
+            if (version > BountySerialization.DataVersion) return;
             // Players and contracts are rebuilt from scratch on every state packet.
             OnlinePlayers.Clear();
             int playerCount = package.ReadInt();
@@ -342,7 +342,7 @@ internal static class BountyClient
             int version = package.ReadInt();
             // An unsupported version also releases the pending flag, so a later request can be
             // sent.
-            if (version > 6) { _historyRequestPending = false; return; }
+            if (version > BountySerialization.DataVersion) { _historyRequestPending = false; return; }
             int count = package.ReadInt();
             History.Clear();
             for (int index = 0; index < count; index++) History.Add(BountySerialization.ReadHistory(package, version));
@@ -395,7 +395,7 @@ internal static class BountyClient
         response.Write(token);
         response.Write(success);
         response.Write(error ?? string.Empty);
-        BountyNetwork.SendToServer("BHC_ReserveConfirmed", response);
+        BountyNetwork.SendToServer(BountyNetwork.RpcReserveConfirmed, response);
     }
 
     internal static void RpcTracking(long sender, ZPackage package)
@@ -419,8 +419,8 @@ internal static class BountyClient
     internal static void RpcGrantReward(long sender, ZPackage package)
     {
         if (!BountyNetwork.IsFromServer(sender) || Player.m_localPlayer == null) return;
-        // Rewards are always read with format version 6.
-        PendingReward reward = BountySerialization.ReadReward(package, 6);
+        // Rewards are always read with the current format version.
+        PendingReward reward = BountySerialization.ReadReward(package, BountySerialization.DataVersion);
         // A reward meant for another player is ignored.
         if (reward.PlayerId != Player.m_localPlayer.GetPlayerID()) return;
         // The id is recorded before delivery, so a repeated packet with the same id is ignored.
@@ -639,7 +639,7 @@ internal static class BountyClient
         var package = CreateIdentifiedPackage();
         package.Write(contractId); package.Write(attackerPlayerId); package.Write(victimPlayerId);
         BountyDiagnostics.Info("COMBAT", "Reporting victim-owned bounty hit contract=" + contractId + " attacker=" + attackerPlayerId + " victim=" + victimPlayerId + ".");
-        BountyNetwork.SendToServer("BHC_CombatHit", package);
+        BountyNetwork.SendToServer(BountyNetwork.RpcCombatHit, package);
     }
 
     internal static void ReportLocalDeath(Player player)
@@ -687,7 +687,7 @@ internal static class BountyClient
         package.Write(associatedContract.ContractId);
         package.Write(localLastAttacker);
         BountyDiagnostics.Info("DEATH", "Reporting bounty participant death player=" + playerId + " contract=" + associatedContract.ContractId + " localLastAttacker=" + localLastAttacker + ".");
-        BountyNetwork.SendToServer("BHC_Death", package);
+        BountyNetwork.SendToServer(BountyNetwork.RpcDeath, package);
     }
 
     /// <summary>
@@ -713,7 +713,7 @@ internal static class BountyClient
         Vector3 position = Player.m_localPlayer.transform.position;
         package.Write(position);
         BountyDiagnostics.Tracking("TRACK", "Sending local position " + BountyDiagnostics.Format(position) + " for " + BountyDiagnostics.LocalIdentity() + ".");
-        BountyNetwork.SendToServer("BHC_Position", package);
+        BountyNetwork.SendToServer(BountyNetwork.RpcPosition, package);
     }
 
     private static void UpdateForcedPvp()

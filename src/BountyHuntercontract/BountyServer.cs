@@ -297,7 +297,7 @@ namespace BountyHuntercontract
             response.Write(pending.Token);
             BountySerialization.WriteRewardItem(response, pending.Reward);
             response.Write(pending.BondCoins);
-            BountyNetwork.SendToPeer(sender, "BHC_ReserveReward", response);
+            BountyNetwork.SendToPeer(sender, BountyNetwork.RpcReserveReward, response);
         }
 
         internal static void RpcReserveConfirmed(long sender, ZPackage package)
@@ -811,7 +811,7 @@ namespace BountyHuntercontract
             ZPackage package = new ZPackage();
             package.Write(lines.Length);
             foreach (string line in lines) package.Write(line ?? string.Empty);
-            BountyNetwork.SendToPeer(peerId, "BHC_AdminResult", package);
+            BountyNetwork.SendToPeer(peerId, BountyNetwork.RpcAdminResult, package);
         }
 
         internal static void RpcPosition(long sender, ZPackage package)
@@ -1485,7 +1485,7 @@ namespace BountyHuntercontract
                 ZPackage package = new ZPackage();
                 BountySerialization.WriteReward(package, reward);
                 BountyDiagnostics.Info("REWARD", "Sending reward id=" + reward.RewardId + " to peer=" + player.PeerId + " player=" + player.Name + " item='" + BountyItemCodec.Describe(reward.Reward, false) + "'.");
-                BountyNetwork.SendToPeer(player.PeerId, "BHC_GrantReward", package);
+                BountyNetwork.SendToPeer(player.PeerId, BountyNetwork.RpcGrantReward, package);
                 PendingRewards.Remove(reward);
             }
             Save();
@@ -1512,7 +1512,7 @@ namespace BountyHuntercontract
                     package.Write(target.Name);
                     package.Write(target.Position);
                     package.Write("Objetivo");
-                    BountyNetwork.SendToPeer(hunter.PeerId, "BHC_Tracking", package);
+                    BountyNetwork.SendToPeer(hunter.PeerId, BountyNetwork.RpcTracking, package);
                 }
 
                 ZPackage targetPackage = new ZPackage();
@@ -1525,7 +1525,7 @@ namespace BountyHuntercontract
                     targetPackage.Write(hunter.Position);
                     targetPackage.Write("Cazador");
                 }
-                BountyNetwork.SendToPeer(target.PeerId, "BHC_Tracking", targetPackage);
+                BountyNetwork.SendToPeer(target.PeerId, BountyNetwork.RpcTracking, targetPackage);
             }
         }
 
@@ -1534,7 +1534,7 @@ namespace BountyHuntercontract
             if (!_loaded) return;
             ZPackage package = BuildStatePackage();
             BountyDiagnostics.Detailed("STATE", "Sending lightweight state to peer=" + peerId + " players=" + PlayersById.Values.Count(player => player.Connected) + " visibleContracts=" + VisibleContracts().Count() + " stats=" + PlayerStatsById.Count + " history=on-demand.");
-            BountyNetwork.SendToPeer(peerId, "BHC_State", package);
+            BountyNetwork.SendToPeer(peerId, BountyNetwork.RpcState, package);
         }
 
         private static void BroadcastState()
@@ -1542,7 +1542,7 @@ namespace BountyHuntercontract
             if (!_loaded) return;
             ZPackage package = BuildStatePackage();
             BountyDiagnostics.Detailed("STATE", "Broadcasting lightweight state players=" + PlayersById.Values.Count(player => player.Connected) + " visibleContracts=" + VisibleContracts().Count() + " stats=" + PlayerStatsById.Count + " history=on-demand.");
-            BountyNetwork.SendToEverybody("BHC_State", package);
+            BountyNetwork.SendToEverybody(BountyNetwork.RpcState, package);
         }
 
         private static ZPackage BuildStatePackage()
@@ -1562,7 +1562,7 @@ namespace BountyHuntercontract
             List<BountyHistoryEntry> entries = History.OrderByDescending(entry => entry.FinishedUtcTicks)
                 .Take(Math.Min(maximum, HistoryTransferLimit)).ToList();
             ZPackage package = new ZPackage();
-            package.Write(6);
+            package.Write(BountySerialization.DataVersion);
             package.Write(entries.Count);
             foreach (BountyHistoryEntry entry in entries)
             {
@@ -1570,7 +1570,7 @@ namespace BountyHuntercontract
             }
 
             BountyDiagnostics.Detailed("STATE", "Sending history on demand peer=" + peerId + " entries=" + entries.Count + ".");
-            BountyNetwork.SendToPeer(peerId, "BHC_History", package);
+            BountyNetwork.SendToPeer(peerId, BountyNetwork.RpcHistory, package);
         }
 
         private static IEnumerable<BountyContract> VisibleContracts()
@@ -1584,7 +1584,7 @@ namespace BountyHuntercontract
             package.Write(success);
             package.Write(message ?? string.Empty);
             BountyDiagnostics.Info("STATUS", "Sending status peer=" + peerId + " success=" + success + " message='" + message + "'.");
-            BountyNetwork.SendToPeer(peerId, "BHC_Status", package);
+            BountyNetwork.SendToPeer(peerId, BountyNetwork.RpcStatus, package);
         }
 
         private static void BroadcastStatus(string message)
@@ -1593,7 +1593,7 @@ namespace BountyHuntercontract
             package.Write(true);
             package.Write(message ?? string.Empty);
             BountyDiagnostics.Info("STATUS", "Broadcasting status message='" + message + "'.");
-            BountyNetwork.SendToEverybody("BHC_Status", package);
+            BountyNetwork.SendToEverybody(BountyNetwork.RpcStatus, package);
         }
 
         private static void BroadcastContractAnnouncement(BountyContract contract)
@@ -1621,7 +1621,7 @@ namespace BountyHuntercontract
             ZPackage package = new ZPackage();
             package.Write(title ?? string.Empty);
             package.Write(message ?? string.Empty);
-            BountyNetwork.SendToEverybody("BHC_Announcement", package);
+            BountyNetwork.SendToEverybody(BountyNetwork.RpcAnnouncement, package);
         }
 
         private static void SendPersonalAnnouncement(long playerId, string title, string message, string contractId = "")
@@ -1638,7 +1638,7 @@ namespace BountyHuntercontract
             package.Write(contractId ?? string.Empty);
             package.Write(title ?? string.Empty);
             package.Write(message ?? string.Empty);
-            BountyNetwork.SendToPeer(player.PeerId, "BHC_PersonalAnnouncement", package);
+            BountyNetwork.SendToPeer(player.PeerId, BountyNetwork.RpcPersonalAnnouncement, package);
             BountyDiagnostics.Info("ANNOUNCEMENT", "Personal announcement sent player=" + player.Name + "#" + player.PlayerId + " contract=" + contractId + " title='" + title + "'.");
         }
 
