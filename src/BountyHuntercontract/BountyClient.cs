@@ -467,7 +467,8 @@ internal static class BountyClient
     internal static void RpcAdminResult(long sender, ZPackage package)
     {
         if (!BountyNetwork.IsFromServer(sender)) return;
-        int count = package.ReadInt(); for (int index = 0; index < count; index++) { string line = package.ReadString(); BountyCommands.PrintLocal(line); }
+        int count = package.ReadInt();
+        for (int index = 0; index < count; index++) BountyCommands.PrintLocal(package.ReadString());
     }
 
     internal static void RpcAnnouncement(long sender, ZPackage package)

@@ -1304,9 +1304,8 @@ namespace BountyHuntercontract
                 }
 
                 long elapsedTicks = Math.Max(0L, now - contract.LastDurationUpdateUtcTicks);
-                bool targetOnline;
                 BountyPlayerInfo target;
-                targetOnline = PlayersById.TryGetValue(contract.TargetPlayerId, out target) && target.Connected;
+                bool targetOnline = PlayersById.TryGetValue(contract.TargetPlayerId, out target) && target.Connected;
                 bool fiveSecondTestWaitingForHunter = IsFiveSecondTestMode() && contract.Hunters.Count == 0;
                 bool shouldRunTimer = targetOnline && !fiveSecondTestWaitingForHunter;
                 bool stateChanged = contract.DurationTimerRunning != shouldRunTimer;
@@ -1500,7 +1499,7 @@ namespace BountyHuntercontract
 
                 List<BountyPlayerInfo> connectedHunters = contract.Hunters.Where(hunter => !hunter.Eliminated)
                     .Select(hunter => { BountyPlayerInfo info; return PlayersById.TryGetValue(hunter.PlayerId, out info) ? info : null; })
-                    .Where(info => info != null && info.Connected).Cast<BountyPlayerInfo>().ToList();
+                    .Where(info => info != null && info.Connected).ToList();
                 BountyDiagnostics.Tracking("TRACK", "Preparing tracking contract=" + contract.ContractId + " target=" + target.Name + " huntersConnected=" + connectedHunters.Count + "/" + contract.ActiveHunterCount + ".");
 
                 foreach (BountyPlayerInfo hunter in connectedHunters)

@@ -570,7 +570,7 @@ namespace BountyHuntercontract
             }
             GUILayout.EndScrollView();
             GUILayout.EndVertical();
-            GUILayout.Space(WindowScreenMargin);
+            GUILayout.Space(10);
             GUILayout.BeginVertical();
             GUILayout.Label(L("2. Objeto de recompensa de tu inventario:", "2. Reward item from your inventory:"));
             DrawInventoryRewardSelector(pickerHeight);
@@ -658,10 +658,9 @@ namespace BountyHuntercontract
             int maximumOwnContracts = Math.Max(1, BountyHuntercontractPlugin.MaximumOpenContractsPerCreator.Value);
             GUILayout.Label(L("Tus contratos abiertos: ", "Your open contracts: ") + ownCreatedContracts + "/" + maximumOwnContracts +
                 L(" (los finalizados pendientes de cobro también ocupan un cupo)", " (completed contracts awaiting claims also use a slot)"));
-            GUILayout.Space(WindowScreenMargin);
-            string validationError;
+            GUILayout.Space(10);
             bool rewardValid = _selectedRewardItem != null && Player.m_localPlayer != null &&
-                BountyItemCodec.CanUseAsReward(Player.m_localPlayer, _selectedRewardItem, out validationError);
+                BountyItemCodec.CanUseAsReward(Player.m_localPlayer, _selectedRewardItem, out _);
             // The publish button is only enabled with a target, a valid reward and a free slot.
             // TryPublishSelectedContract still re-checks the reward and amounts because inventory
             // can change between frames.
@@ -691,12 +690,11 @@ namespace BountyHuntercontract
                 .ThenBy(item => BountyItemCodec.GetLocalizedItemName(item))
                 .ThenByDescending(item => item.m_quality)
                 .ToList();
-            string ignoredReason;
             // A selection that left the inventory or became ineligible (for example after being
             // equipped) is dropped, so the amount and publish controls never refer to a stale
             // item.
             if (_selectedRewardItem != null && (!rewardCandidates.Contains(_selectedRewardItem) ||
-                !BountyItemCodec.CanUseAsReward(player, _selectedRewardItem, out ignoredReason)))
+                !BountyItemCodec.CanUseAsReward(player, _selectedRewardItem, out _)))
             {
                 _selectedRewardItem = null;
             }
@@ -1419,8 +1417,7 @@ namespace BountyHuntercontract
         private static string FormatDuration(int minutes)
         {
             if (minutes <= 0) return L("permanente", "permanent");
-            TimeSpan time = TimeSpan.FromMinutes(minutes);
-            return FormatRemaining(time);
+            return FormatRemaining(TimeSpan.FromMinutes(minutes));
         }
 
         private static string FormatDate(long ticks)
