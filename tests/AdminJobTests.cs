@@ -35,7 +35,7 @@ namespace BountyHuntercontract.Tests
         private static string Inventory(string output) => output.Substring(output.LastIndexOf("Inventory of"));
 
         [Fact]
-        public void J1_PluginLoadsBindsItsSettingsRegistersTheBoardAndPatches()
+        public void PluginLoadsBindsItsSettingsRegistersTheBoardAndPatches()
         {
             HostRun server = HostRun.Server(HostRun.FreePort(), "wait 1\nquit", files: Files("[4 - Diagnostics]\nDetailed Logs = On\n", false));
             (int code, string output) = server.Finish();
@@ -53,7 +53,7 @@ namespace BountyHuntercontract.Tests
         }
 
         [Fact]
-        public void J2_EditingTheServerCfgChangesTheLiveValue()
+        public void EditingTheServerCfgChangesTheLiveValue()
         {
             const string status = "waitfor Connected 40\nwait 1\nconsole bhc debug status\nwait 2\nquit";
             int port = HostRun.FreePort();
@@ -70,7 +70,7 @@ namespace BountyHuntercontract.Tests
         }
 
         [Fact]
-        public void J3_ClientTakesTheServersSyncedValuesAndKeepsItsOwnLocalOnes()
+        public void ClientTakesTheServersSyncedValuesAndKeepsItsOwnLocalOnes()
         {
             int port = HostRun.FreePort();
             HostRun server = HostRun.Server(port, "wait 60\nquit", files: Files("[2 - Contracts]\nCancellation Bond Coins = 250\nMaximum Open Contracts Per Creator = 3\n[4 - Diagnostics]\nDetailed Logs = On\n"));
@@ -87,7 +87,7 @@ namespace BountyHuntercontract.Tests
         }
 
         [Fact]
-        public void J17_AdminCommandsAnswerInTheConsoleAndRemovalModesSendRewardAndBond()
+        public void AdminCommandsAnswerInTheConsoleAndRemovalModesSendRewardAndBond()
         {
             int port = HostRun.FreePort();
             HostRun server = HostRun.Server(port, "wait 90\nquit", files: new Dictionary<string, string> { [Admin] = "1001" });
@@ -117,7 +117,7 @@ namespace BountyHuntercontract.Tests
         }
 
         [Fact]
-        public void J19_WebhookPostsOneEmbedPerEventAndRetriesOnly429()
+        public void WebhookPostsOneEmbedPerEventAndRetriesOnly429()
         {
             using ECDsa key = ECDsa.Create();
             CertificateRequest request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256);
@@ -173,7 +173,7 @@ namespace BountyHuntercontract.Tests
         }
 
         [Fact]
-        public void J20_CompatibilityDiagnosticsListModsOwnersRpcInventoryPvpAndDamage()
+        public void CompatibilityDiagnosticsListModsOwnersRpcInventoryPvpAndDamage()
         {
             const string diagnostics = "[4 - Diagnostics]\nCompatibility Diagnostics = On\nCompatibility Player PvP Logs = On\nCompatibility RPC Summary = On\n" +
                 "Compatibility Inventory Transactions = On\nCompatibility Summary Interval Seconds = 1\n";

@@ -36,7 +36,7 @@ namespace BountyHuntercontract.Tests
         }
 
         [Fact]
-        public void J5_J6_J16_BoardPublishAndEachLanguage()
+        public void BoardPublishAndEachLanguage()
         {
             int port = HostRun.FreePort();
             HostRun server = Server(port, null, "");
@@ -46,16 +46,16 @@ namespace BountyHuntercontract.Tests
             HostRun carol = Client(port, "Carol", Board + "look\nuse\nclick Contratos e resgates\nwaitfor NOVO CONTRATO 40\nwaitfor ALVO: Bob 40\nscreen\n", "Portuguese_Brazilian");
             string[] output = Outputs(server, false, alice, bob, carol);
 
-            // J5: the board's hover, its window, and one poster per active contract.
+            // The board's hover, its window, and one poster per active contract.
             Has(output[0], "Looking at Bounty Board: [<color=yellow><b>E</b></color>] Open assassination contracts\nPosters shown: 0 of 7",
                 "[window] Bounty Contract Board",
                 "Posters shown: 1 of 7: contra1");
-            // J6: reward and bond left the inventory; the creator's status; the announcement on every client.
+            // Reward and bond left the inventory; the creator's status; the announcement on every client.
             Assert.DoesNotContain("Dragon egg", Tail(output[0], "Inventory of Alice"));
             Assert.Contains("Coins x100", Tail(output[0], "Inventory of Alice"));
             Has(output[0], "Contract published successfully. Effective duration: 1h 0m of real time accumulated while the target is online. Bond: 100 Coins.",
                 "Hunters: 1 | Active time: 1h 0m (only while the target is online)");
-            // J6 + J16: the contract reached the Spanish and the Portuguese client, each in its own language.
+            // The contract reached the Spanish and the Portuguese client, each in its own language.
             Has(output[1], "[window] Tablón de contratos de asesinato",
                 "¡NUEVO CONTRATO DE ASESINATO!",
                 "Tiempo activo: 1h 0m (solo con el objetivo conectado)");
@@ -66,7 +66,7 @@ namespace BountyHuntercontract.Tests
         }
 
         [Fact]
-        public void J7_EachRefusalSaysWhyAndTakesNothing()
+        public void EachRefusalSaysWhyAndTakesNothing()
         {
             int port = HostRun.FreePort();
             HostRun server = Server(port, null, "[2 - Contracts]\nMaximum Reward Item Amount = 3\nProhibited Reward Prefabs = Wood\nMaximum Open Contracts Per Creator = 1\n");
@@ -99,7 +99,7 @@ namespace BountyHuntercontract.Tests
         }
 
         [Fact]
-        public void J8_J9_J10_AcceptLeaveAndCancelWithAndWithoutHunters()
+        public void AcceptLeaveAndCancelWithAndWithoutHunters()
         {
             int port = HostRun.FreePort();
             HostRun server = Server(port, null, "");
@@ -111,17 +111,17 @@ namespace BountyHuntercontract.Tests
                 "click Leave contract\nwaitfor Hunters: 0 active 40\nwaitfor NEW BOUNTY 40\nwait 0.5\nclick Accept contract\nwaitfor CANCELLED 40\nwait 1\ninv\n");
             string[] output = Outputs(server, false, alice, bob, carol);
 
-            // J8: Carol is on the hunter list and Bob is told.
+            // Accepted: Carol is on the hunter list and Bob is told.
             Assert.Contains("[label] Active hunters: Carol", output[2]);
             Assert.Contains("NEW HUNTER</b></color>\nCarol accepted the contract against you. Active hunters: 1/1.", output[1]);
-            // J9: she leaves and is off the list.
+            // She leaves and is off the list.
             Assert.Contains("You left the contract.", output[2]);
-            // J10 without hunters: reward and bond come back.
+            // Cancelled without hunters: reward and bond come back.
             string[] inventories = output[0].Split("Inventory of Alice").Skip(1).ToArray();
             Assert.Contains("Contract cancelled. You recovered the full reward and bond.", output[0]);
             Has(inventories[0], "Coins x200",
                 "Dragon egg x1");
-            // J10 with a hunter: the reward comes back and the bond goes to the hunter.
+            // Cancelled with a hunter: the reward comes back and the bond goes to the hunter.
             Assert.Contains("Contract cancelled. You recovered the reward; the bond of 100 Coins was shared among the accepted hunters.", output[0]);
             Has(inventories[1], "Coins x100",
                 "Dragon egg x1");
@@ -130,7 +130,7 @@ namespace BountyHuntercontract.Tests
         }
 
         [Fact]
-        public void J12_J13_TheClockDecidesAndTheRewardAndBondAreClaimed()
+        public void TheClockDecidesAndTheRewardAndBondAreClaimed()
         {
             int port = HostRun.FreePort();
             string root = HostRun.NewRoot();
@@ -149,20 +149,20 @@ namespace BountyHuntercontract.Tests
 
             string[] output = Outputs(server, false, alice, carol);
             string aliceOutput = output[0], bobOutput = bob.Finish(0).Output;
-            // J13 with a hunter: the target wins when time runs out; J12: he claims the reward and Alice her bond.
+            // Time runs out with a hunter: the target wins; he claims the reward and Alice her bond.
             Assert.Contains("Bob won the contract and can claim the reward.", output[1]);
             Has(bobOutput, "[box] The target survived | Winner: Bob",
                 "Reward claimed: Dragon egg x1.");
             Assert.Contains("Dragon egg x1", Tail(bobOutput, "Inventory of Bob"));
             Assert.Contains("Bond recovered: 100 Coins.", aliceOutput);
-            // J13 without hunters: reward and bond go back to the creator.
+            // Time runs out without hunters: reward and bond go back to the creator.
             Has(aliceOutput, "Nobody accepted the contract against Bob. You will recover the reward and the bond.",
                 "You received Wood x5. Refund for a contract expired without hunters");
             Assert.Contains("Coins x300", Tail(aliceOutput, "Inventory of Alice"));
         }
 
         [Fact]
-        public void J15_J18_RegistryTabsAndAWorldThatRemembers()
+        public void RegistryTabsAndAWorldThatRemembers()
         {
             string root = HostRun.NewRoot();
             int port = HostRun.FreePort();
@@ -187,7 +187,7 @@ namespace BountyHuntercontract.Tests
             string carolOutput = Outputs(server, false, Client(port, "Carol", "waitfor Connected to server 40\nwaitfor You received 40\nwait 0.5\ninv\n"))[0];
 
             string[] screens = aliceOutput.Split("[window]");
-            // J15: each player's counts, then the search; the world totals and the finished contract, fetched on demand.
+            // Each player's counts, then the search; the world totals and the finished contract, fetched on demand.
             Has(screens[1], "Contracts created: 2 | Contracts accepted: 0 | Times targeted: 0",
                 "Contracts created: 0 | Contracts accepted: 0 | Times targeted: 2");
             Assert.Contains("Carol\n", screens[2]);
@@ -195,7 +195,7 @@ namespace BountyHuntercontract.Tests
             Has(screens[3], "Total contracts created: 2 | Active: 1 | Pending claims: 0",
                 "Completed with a winner: 0 | Cancelled: 1",
                 "| Cancelled by the creator");
-            // J18: the pending bond share survived a restart and reached Carol when she came back.
+            // The pending bond share survived a restart and reached Carol when she came back.
             Assert.Contains("You received Coins x100. Compensation for the cancelled contract against Bob", carolOutput);
             Assert.Contains("Coins x100", Tail(carolOutput, "Inventory of Carol"));
         }
